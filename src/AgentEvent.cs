@@ -15,7 +15,7 @@ public sealed record AgentEvent(AgentEventKind Kind, DateTimeOffset At, string T
 
 	public string FinalText { get; init; }
 
-	public bool IsTerminal => Kind is AgentEventKind.Completed or AgentEventKind.Failed or AgentEventKind.TimedOut;
+	public bool IsTerminal => Kind is AgentEventKind.Completed or AgentEventKind.Failed or AgentEventKind.Cancelled;
 
 	public string ToolServerName => McpToolName.ServerOf(ToolName);
 

@@ -157,7 +157,7 @@ public sealed class ClaudeStreamLineParser
                 if (isMcp && toolUseID is not null)
                     _mcpCalls[toolUseID] = name; // the result arrives in a later line
 
-                events.Add(Make(AgentEventKind.ToolUse, toolName: name, toolInput: Truncate(rawInput, ToolInputMaxLength),
+                events.Add(Make(AgentEventKind.ToolCall, toolName: name, toolInput: Truncate(rawInput, ToolInputMaxLength),
                     toolUseID: toolUseID, toolInputJson: isMcp ? rawInput : null));
             }
         }
@@ -280,8 +280,8 @@ public sealed class ClaudeStreamLineParser
         string? toolUseID = null,
         string? toolInputJson = null,
         string? toolOutput = null)
-        => new(kind, occurredAt: _clock.GetUtcNow(), text: text, toolName: toolName, toolInput: toolInput,
-            sessionID: sessionID, model: model, durationMs: durationMs, isToolError: isToolError)
+        => new(kind, At: _clock.GetUtcNow(), Text: text, ToolName: toolName, ToolInput: toolInput,
+            SessionID: sessionID, Model: model, DurationMs: durationMs, IsToolError: isToolError)
             { ToolUseID = toolUseID, ToolInputJson = toolInputJson, ToolOutput = toolOutput };
 
     private static string Truncate(string text, int max)

@@ -25,7 +25,7 @@ public sealed class HouseRulesWriter
 		// The file is not opened at all in these cases. An empty rule text still writes an empty
 		// block.
 		if (_options.HouseRules == null ||
-				_options.HouseRulesPlacement != HouseRulesPlacement.RulesFile) return false;
+				_options.HouseRulesPlacement != HouseRulesPlacement.RootFolder) return false;
 		return _markerBlock.WriteIfChanged(
 				Path.Combine(rootFolder, _options.ContextFileName), _options.HouseRules);
 	}

@@ -80,7 +80,7 @@ internal sealed class SessionTakeOver(
         /// </summary>
         private static List<AgentSessionMessage> Spoken(IEnumerable<AgentSessionMessage> messages)
                 => [.. messages.Where(
-                        message => message.Role is AgentMessageRole.Person or AgentMessageRole.Agent &&
+                        message => message.Role is AgentMessageRole.User or AgentMessageRole.Assistant &&
                                         !string.IsNullOrWhiteSpace(message.Text))];
 
         /// <summary>
@@ -135,7 +135,7 @@ internal sealed class SessionTakeOver(
 	{
 		var found = new List<AgentSession>();
 		// The given session is added whether or not it is marked current.
-		if (current is { ID: not Guid.Empty } && !IsThisMachine(current)) found.Add(current);
+		if (current != null && current.ID != Guid.Empty && !IsThisMachine(current)) found.Add(current);
 		var summaries = await sessions.ForOwner(owner, token).ConfigureAwait(false);
 		foreach (var summary in summaries.Where(summary => summary.IsCurrent))
 		{
@@ -162,7 +162,7 @@ internal sealed class SessionTakeOver(
 	private static string Transcript(IReadOnlyList<AgentSessionMessage> messages)
 	{
 		var lines = messages.Select(
-				message => (message.Role == AgentMessageRole.Person ? "Person: " : "Agent: ")
+				message => (message.Role == AgentMessageRole.User ? "Person: " : "Agent: ")
 						+ message.Text.Trim()).ToList();
 		var kept = new List<string>();
 		var size = 0;
