@@ -122,7 +122,8 @@ public class ConversationTests
 		var second = new AgentOwnerKey(host.Item.Kind, Guid.NewGuid());
 		var turns = new[] { host.Send("wait 30"), host.Send("wait 30", item: second) };
 		var clock = Stopwatch.StartNew();
-		while (host.Events.Count(e => e.Event.Kind == AgentEventKind.Started) < 2) await Task.Delay(50);
+		bool BothStarted() { lock (host.Events) return host.Events.Count(e => e.Event.Kind == AgentEventKind.Started) == 2; }
+		while (!BothStarted() && clock.Elapsed < TimeSpan.FromSeconds(20)) await Task.Delay(50);
 
 		Assert.True(host.Coordinator.IsRunning(host.Item));
 		var snapshot = host.Coordinator.Snapshot(host.Item);
