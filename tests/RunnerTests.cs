@@ -24,6 +24,7 @@ public class RunnerTests
 	}
 
 	[Fact]
+	[System.Runtime.Versioning.UnsupportedOSPlatform("windows")]
 	public async Task AvailabilityNamesTheFoundToolAndItsVersion()
 	{
 		Assert.Equal(new AgentAvailability(true, TestHost.Claude + ": 2.0.0"), await Runner(TestHost.Claude).CheckAvailability(default));
