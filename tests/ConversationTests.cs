@@ -107,7 +107,8 @@ public class ConversationTests
 		await host.Send("hello", new Agent { DefaultModel = "haiku", Effort = "low" });
 
 		Assert.Equal("claude-opus-4-5", host.Events[0].Event.Model);
-		Assert.Equal(("claude-opus-4-5", "high"), ((await host.Current()).Model, (await host.Current()).Effort));
+		var session = await host.Current();
+		Assert.Equal(("claude-opus-4-5", "high"), (session.Model, session.Effort));
 
 		host.Settings.Current.Model = null;
 		await host.Coordinator.NewChat(host.Item);
