@@ -74,12 +74,13 @@ if (lastLine.StartsWith("read "))
 	var path = lastLine[5..].Trim();
 	var toolUseID = "toolu_" + Guid.NewGuid().ToString("N");
 	Print(Message("assistant", new { type = "tool_use", id = toolUseID, name = "Read", input = new { file_path = path } }));
-	var found = File.Exists(Path.GetFullPath(path));
+	var fullPath = Path.GetFullPath(path);
+	var found = File.Exists(fullPath);
 	Print(Message("user", new
 	{
 		type = "tool_result",
 		tool_use_id = toolUseID,
-		content = found ? File.ReadAllText(Path.GetFullPath(path)) : $"File does not exist: {path}",
+		content = found ? File.ReadAllText(fullPath) : $"File does not exist: {path}",
 		is_error = !found,
 	}));
 }
