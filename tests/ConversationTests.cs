@@ -120,6 +120,7 @@ public class ConversationTests
 	public async Task CancelStopsARunningTurn()
 	{
 		using var host = new TestHost();
+		var others = Process.GetProcessesByName("claude").Select(p => p.Id).ToHashSet();
 		var second = new AgentOwnerKey(host.Item.Kind, Guid.NewGuid());
 		var turns = new[] { host.Send("wait 30"), host.Send("wait 30", item: second) };
 		var clock = Stopwatch.StartNew();
@@ -145,7 +146,7 @@ public class ConversationTests
 			Assert.Equal(AgentEventKind.Cancelled, host.Events.Last(e => e.Owner == owner).Event.Kind);
 			Assert.Equal(["User: wait 30"], await host.Messages((await host.Current(owner)).ID));
 		}
-		Assert.Empty(Process.GetProcessesByName("claude"));
+		Assert.DoesNotContain(Process.GetProcessesByName("claude"), p => !others.Contains(p.Id));
 	}
 
 	[Fact]
