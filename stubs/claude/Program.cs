@@ -37,10 +37,10 @@ for (var index = 0; index < args.Length; index++)
 var folder = Environment.CurrentDirectory;
 var sessions = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "claude-stand-in")).FullName;
 JsonObject session;
-var sessionID = values.GetValueOrDefault("--resume");
-if (sessionID != null)
+var sessionID = values.GetValueOrDefault("--resume") ?? Guid.NewGuid().ToString();
+var file = Path.Combine(sessions, sessionID + ".json");
+if (values.ContainsKey("--resume"))
 {
-	var file = Path.Combine(sessions, sessionID + ".json");
 	session = File.Exists(file) ? JsonNode.Parse(File.ReadAllText(file)).AsObject() : null;
 	if (session == null || (string)session["folder"] != folder)
 	{
@@ -50,7 +50,6 @@ if (sessionID != null)
 }
 else
 {
-	sessionID = Guid.NewGuid().ToString();
 	session = new JsonObject { ["folder"] = folder, ["turns"] = new JsonArray() };
 }
 
@@ -89,6 +88,6 @@ var turns = session["turns"].AsArray();
 turns.Add(prompt ?? "");
 var answer = $"Turn {turns.Count} of this session. You said: {lastLine}";
 Print(Message("assistant", new { type = "text", text = answer }));
-File.WriteAllText(Path.Combine(sessions, sessionID + ".json"), session.ToJsonString());
+File.WriteAllText(file, session.ToJsonString());
 Print(new { type = "result", subtype = "success", duration_ms = clock.ElapsedMilliseconds, result = answer });
 return 0;
