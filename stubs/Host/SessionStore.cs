@@ -53,7 +53,7 @@ public sealed class SessionStore : IAgentSessionQueries, IAgentSessionCommands
 	{
 		lock (_lock)
 		{
-			var session = _sessions.Select(entry => entry.Session).FirstOrDefault(session => session.ID == sessionID);
+			var session = Lookup(sessionID);
 			return Task.FromResult(session == null ? null : Copy(session));
 		}
 	}
@@ -121,9 +121,11 @@ public sealed class SessionStore : IAgentSessionQueries, IAgentSessionCommands
 		}
 	}
 
+	private AgentSession Lookup(Guid sessionID) =>
+		_sessions.Select(entry => entry.Session).FirstOrDefault(session => session.ID == sessionID);
+
 	private AgentSession Find(Guid sessionID) =>
-		_sessions.Select(entry => entry.Session).FirstOrDefault(session => session.ID == sessionID)
-		?? throw new KeyNotFoundException($"There is no session {sessionID}.");
+		Lookup(sessionID) ?? throw new KeyNotFoundException($"There is no session {sessionID}.");
 
 	private static AgentSession Copy(AgentSession session) => new()
 	{
